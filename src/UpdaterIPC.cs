@@ -85,12 +85,11 @@ namespace EPNetUpdaterIPC
                     Directory.CreateDirectory(updaterIPCPath);
                 }
 
-                // A failure here leaves fileWatcher null, and Dispose would then throw on it.
                 InitFileWatcher();
             }
             catch (Exception e)
             {
-                Logger.ErrorFormat(_source, "Errror: Exception in UpdaterIPC ctor: { 0}", e);
+                Logger.ErrorFormat(_source, "Errror: Exception in UpdaterIPC ctor: {0}", e);
             }
         }
 
@@ -148,8 +147,12 @@ namespace EPNetUpdaterIPC
                 // alone.
                 req = RegisterBladeRequest(BladeId, _bladeRequestReady);
 
-                // If the request file could not be written req is null and nothing is registered,
-                // so this throws and is counted as an exception.
+                // The request file could not be written; its exception is already counted.
+                if (req == null)
+                {
+                    return false;
+                }
+
                 string response = WaitForBladeResponse(BladeId, TimeoutSeconds);
 
                 switch (response)
@@ -289,7 +292,7 @@ namespace EPNetUpdaterIPC
             {
                 req = RegisterBladeRequest(BladeId, _bladeRequestFileUpdated);
 
-                // Unlike AskBladeReadyForUpdate, a failed request file write returns false here
+                // As in AskBladeReadyForUpdate, a failed request file write returns false here
                 // without counting an exception a second time.
                 if (req == null)
                 {
@@ -449,7 +452,7 @@ namespace EPNetUpdaterIPC
 
         public void Dispose()
         {
-            fileWatcher.Dispose();
+            fileWatcher?.Dispose();
         }
 
         private void InitFileWatcher()

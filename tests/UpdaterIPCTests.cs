@@ -185,5 +185,22 @@ namespace EPNetUpdaterIPC.Tests
                 Assert.Equal(1, requests);
             }
         }
+
+        [Fact]
+        public void UnwritableFolderIsLoggedAndAskFailsWithTheIOError()
+        {
+            string regularFile = Path.Combine(_programData, "file");
+            File.WriteAllText(regularFile, "");
+            Environment.SetEnvironmentVariable("ProgramData", regularFile + Path.DirectorySeparatorChar);
+
+            UpdaterIPC updater = UpdaterIPC.CreateUpdaterIPC(_log);
+
+            Assert.False(updater.AskBladeReadyForUpdate("A1", 1));
+            string posted = PostedEvent(updater);
+            Assert.Contains("DataString4=False ", posted);
+            Assert.Contains("System.IO.", posted);
+            Assert.DoesNotContain("not registered request", posted);
+            updater.Dispose();
+        }
     }
 }
