@@ -45,18 +45,30 @@ namespace EPNetUpdaterIPC.Tests
             return output.ToString();
         }
 
+        /// <summary>
+        /// A blade that answers both requests ready or not ready as <paramref name="ready"/> says.
+        /// </summary>
+        UpdaterIPC ConnectBlade(string bladeId, Func<bool> ready)
+        {
+            UpdaterIPC blade = UpdaterIPC.ConnectToUpdater(_log, bladeId);
+            blade.IsBladeReadyForUpdate += () =>
+            {
+                if (ready()) blade.ReplyBladeReadyForUpdate(); else blade.ReplyBladeNotReadyForUpdate();
+            };
+            blade.NotifyBladeFileUpdateFinish += () =>
+            {
+                if (ready()) blade.ReplyBladeReadyAfterUpdate(); else blade.ReplyBladeNotReadyAfterUpdate();
+            };
+            return blade;
+        }
+
         [Fact]
         public void AskReturnsWhetherTheBladeAnswersReady()
         {
             bool ready = true;
             using (UpdaterIPC updater = UpdaterIPC.CreateUpdaterIPC(_log))
-            using (UpdaterIPC blade = UpdaterIPC.ConnectToUpdater(_log, "A1"))
+            using (ConnectBlade("A1", () => ready))
             {
-                blade.IsBladeReadyForUpdate += () =>
-                {
-                    if (ready) blade.ReplyBladeReadyForUpdate(); else blade.ReplyBladeNotReadyForUpdate();
-                };
-
                 Assert.True(updater.AskBladeReadyForUpdate("A1"));
                 ready = false;
                 Assert.False(updater.AskBladeReadyForUpdate("A1"));
@@ -68,13 +80,8 @@ namespace EPNetUpdaterIPC.Tests
         {
             bool ready = true;
             using (UpdaterIPC updater = UpdaterIPC.CreateUpdaterIPC(_log))
-            using (UpdaterIPC blade = UpdaterIPC.ConnectToUpdater(_log, "A1"))
+            using (ConnectBlade("A1", () => ready))
             {
-                blade.NotifyBladeFileUpdateFinish += () =>
-                {
-                    if (ready) blade.ReplyBladeReadyAfterUpdate(); else blade.ReplyBladeNotReadyAfterUpdate();
-                };
-
                 Assert.True(updater.TellBladeFileUpdateFinish("A1"));
                 ready = false;
                 Assert.False(updater.TellBladeFileUpdateFinish("A1"));
@@ -85,10 +92,8 @@ namespace EPNetUpdaterIPC.Tests
         public void NoAnswerTimesOutAndLeavesNoRequestFile()
         {
             using (UpdaterIPC updater = UpdaterIPC.CreateUpdaterIPC(_log))
-            using (UpdaterIPC blade = UpdaterIPC.ConnectToUpdater(_log, "B2"))
+            using (ConnectBlade("B2", () => true))
             {
-                blade.IsBladeReadyForUpdate += () => blade.ReplyBladeReadyForUpdate();
-
                 Assert.False(updater.AskBladeReadyForUpdate("A1", 1));
                 Assert.Empty(Directory.GetFiles(Path.Combine(updater.DataDirectory, "UpdaterIPC"), "*_request*"));
             }
@@ -138,13 +143,8 @@ namespace EPNetUpdaterIPC.Tests
         {
             bool ready = true;
             using (UpdaterIPC updater = UpdaterIPC.CreateUpdaterIPC(_log))
-            using (UpdaterIPC blade = UpdaterIPC.ConnectToUpdater(_log, "A1"))
+            using (ConnectBlade("A1", () => ready))
             {
-                blade.IsBladeReadyForUpdate += () =>
-                {
-                    if (ready) blade.ReplyBladeReadyForUpdate(); else blade.ReplyBladeNotReadyForUpdate();
-                };
-
                 Assert.True(updater.AskBladeReadyForUpdate("A1"));
                 Assert.Contains("DataString4=True ", PostedEvent(updater));
 
