@@ -17,10 +17,10 @@ namespace EPNetUpdaterIPC
         internal string lastFileName;
         internal string responseData;
 
-        public BladeRequest(string bladeIdParam, string request, string data = "_nodata_")
+        public BladeRequest(string bladeId, string request, string data = UpdaterIPC._requestDataStub)
         {
             this.request = request;
-            bladeId = bladeIdParam;
+            this.bladeId = bladeId;
             response = null;
             requestData = data;
             responseEvent = new ManualResetEventSlim();
