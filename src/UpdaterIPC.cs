@@ -606,26 +606,26 @@ namespace EPNetUpdaterIPC
 
         private bool ParseUpdaterEvent(string fullPath, out string bladeId, out string message)
         {
-            var tmp = Path.GetFileNameWithoutExtension(fullPath);
-            string[] tmpSep = tmp.Split(new char[] { '_' });
+            var fileName = Path.GetFileNameWithoutExtension(fullPath);
+            string[] nameParts = fileName.Split(new char[] { '_' });
             bladeId = null;
             message = null;
 
             // Exactly one '_' is allowed; "a_b_c" or a name with no '_' is rejected.
-            if (tmpSep.Length != 2)
+            if (nameParts.Length != 2)
             {
                 Logger.ErrorFormat(_source, "request created wrong param: '{0}'", fullPath);
                 return false;
             }
 
-            if (String.IsNullOrEmpty(tmpSep[0]) || String.IsNullOrEmpty(tmpSep[1]))
+            if (String.IsNullOrEmpty(nameParts[0]) || String.IsNullOrEmpty(nameParts[1]))
             {
                 Logger.ErrorFormat(_source, "Error IPC: request created wrong param: '{0}'", fullPath);
                 return false;
             }
             
-            bladeId = tmpSep[0];
-            message = tmpSep[1];
+            bladeId = nameParts[0];
+            message = nameParts[1];
 
             return true;
         }

@@ -56,7 +56,7 @@ namespace EPNetUpdaterIPC
         /// <summary>
         /// The message text is not recorded; only the count rises.
         /// </summary>
-        internal void AddError(string v)
+        internal void AddError(string message)
         {
             _ipcUpdateSuccess = false;
             System.Threading.Interlocked.Increment(ref numErrors);
