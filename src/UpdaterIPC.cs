@@ -430,8 +430,7 @@ namespace EPNetUpdaterIPC
         {
             // Example: blade "A1" and "request-ready" give "A1_request-ready.updaterIPC".
             string fileName = String.Format("{0}_{1}{2}", bladeId, bladeRequest, _updaterIPCExtension);
-            string fName = Path.Combine(updaterIPCPath, fileName);
-            return fName;
+            return Path.Combine(updaterIPCPath, fileName);
         }
 
         /// <summary>
@@ -527,7 +526,7 @@ namespace EPNetUpdaterIPC
             string message = null;
             // The parse result is not checked; a malformed name leaves bladeId and message null,
             // which later match nothing.
-            bool res = ParseUpdaterEvent(fullPath, out bladeId, out message);
+            ParseUpdaterEvent(fullPath, out bladeId, out message);
 
             string data = "";
             try
