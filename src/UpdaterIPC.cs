@@ -2,11 +2,8 @@ using EPNetUtils.Core;
 using EPNetUtils.Helper.Log;
 using System;
 using System.Collections.Concurrent;
-using System.Collections.Generic;
 using System.IO;
 using System.Threading.Tasks;
-using Telemetry;
-using static EPNetUpdaterIPC.UpdaterIPCTelemetry;
 
 namespace EPNetUpdaterIPC
 {

@@ -1,7 +1,5 @@
 using EPNetUtils.Helper.Log;
 using System;
-using Telemetry;
-using static EPNetUpdaterIPC.UpdaterIPCTelemetry;
 
 namespace EPNetUpdaterIPC
 {
